@@ -1,0 +1,7 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace DragonDrop.ViewModels;
+
+public class ViewModelBase : ObservableObject
+{
+}
