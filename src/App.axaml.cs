@@ -1,0 +1,28 @@
+using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Markup.Xaml;
+using DragonDrop.ViewModels;
+using DragonDrop.Views;
+
+namespace DragonDrop;
+
+public partial class App : Application
+{
+	public override void Initialize()
+	{
+		AvaloniaXamlLoader.Load(this);
+	}
+
+	public override void OnFrameworkInitializationCompleted()
+	{
+		if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+		{
+			desktop.MainWindow = new MainWindow
+			{
+				DataContext = new MainWindowViewModel()
+			};
+		}
+
+		base.OnFrameworkInitializationCompleted();
+	}
+}
