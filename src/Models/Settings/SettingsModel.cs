@@ -5,7 +5,7 @@ namespace DragonDrop.Models.Settings;
 public class SettingsModel
 {
 	public string ReceiverName { get; set; } = "DragonDrop";
-	public string BaseFolder { get; set; } = OperatingSystem.IsWindows() ? "C:\\" : "~/";
+	public string BaseFolder { get; set; } = OperatingSystem.IsWindows() ? "C:\\" : Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
 	public bool CreateSubfolders { get; set; } = true;
 	public int WindowWidth { get; set; } = 310;
 	public int WindowHeight { get; set; } = 300;
