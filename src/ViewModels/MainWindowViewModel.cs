@@ -30,7 +30,7 @@ public class MainWindowViewModel : ReactiveObject
     private int _windowWidth = 310;
     private int _windowHeight = 300;
     private string _receiverName = "DragonDrop";
-    private string _baseFolder = "C:\\";
+    private string _baseFolder = Settings.SettingsModel.BaseFolder;
     private string _securityCode = "";
     private bool _editReceiverName = true;
 
