@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -19,6 +20,11 @@ public class StartTests
 	{
 		var viewModel = AppFixture.ViewModel;
 		var window = AppFixture.Window;
+
+		// A first start, with no settings.json, stores files under the user's home folder.
+		var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+		Assert.Equal(home, AppFixture.FirstBaseFolder);
+		Assert.Equal(home, AppFixture.FirstSettingsBaseFolder);
 
 		Assert.True(window.IsVisible);
 		Assert.Same(viewModel, window.DataContext);
