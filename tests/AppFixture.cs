@@ -9,7 +9,6 @@ using Avalonia;
 using Avalonia.Headless;
 using Avalonia.ReactiveUI;
 using Avalonia.Threading;
-using DragonDrop;
 using DragonDrop.Modules.Network;
 using DragonDrop.Modules.Settings;
 using DragonDrop.ViewModels;
@@ -40,13 +39,13 @@ public static class AppFixture
 	public static readonly string AppImage = Path.Combine(Root, "Dragon Drop 100%.AppImage");
 	public static readonly string FirstBaseFolder;
 	public static readonly string FirstSettingsBaseFolder;
-	public static readonly bool FirstOfferShown;
 	public static readonly MainWindow Window;
 	public static readonly MainWindowViewModel ViewModel;
 	public static readonly HttpClient Http;
 
 	static AppFixture()
 	{
+		AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(Root, true);
 		Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Root, "config")).FullName);
 		Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
 		File.WriteAllText(AppImage, "");
@@ -60,7 +59,6 @@ public static class AppFixture
 
 		FirstBaseFolder = ViewModel.BaseFolder;
 		FirstSettingsBaseFolder = Settings.SettingsModel.BaseFolder;
-		FirstOfferShown = ViewModel.ShowDesktopIntegrationOffer;
 		ViewModel.BaseFolder = BaseFolder;
 		ViewModel.SaveSettings();
 
