@@ -40,23 +40,37 @@ internal class ReceivedFile
 						directory = Path.Combine(directory, splitLocation[i]);
 					}
 					directory = Path.Combine(directory, _name);
-					return directory;
+					return InsideBaseFolder(basefolder, directory);
 				}
-				return Path.Combine(
+				return InsideBaseFolder(basefolder, Path.Combine(
 						basefolder,
 						_location,
-						_name);
+						_name));
 
 			}
 			else
 			{
-				return Path.Combine(basefolder, _name);
+				return InsideBaseFolder(basefolder, Path.Combine(basefolder, _name));
 			}
 		}
 		else
 		{
-			return Path.Combine(basefolder, _name);
+			return InsideBaseFolder(basefolder, Path.Combine(basefolder, _name));
 		}
+	}
+
+	/// <summary>
+	/// Returns the location if it lies inside the base folder; a name or location that leads
+	/// out of it (parent-directory segments, a rooted path) throws.
+	/// </summary>
+	private static string InsideBaseFolder(string basefolder, string location)
+	{
+		var relative = Path.GetRelativePath(basefolder, location);
+		if (relative == ".." || relative.StartsWith(".." + Path.DirectorySeparatorChar) || Path.IsPathRooted(relative))
+		{
+			throw new UnauthorizedAccessException($"{location} is outside the base folder {basefolder}.");
+		}
+		return location;
 	}
 
 	public string Content { get { return _content; } }
