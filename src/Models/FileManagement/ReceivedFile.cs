@@ -81,9 +81,11 @@ internal class ReceivedFile
 		{
 			return false;
 		}
+		var created = false;
 		try
 		{
-			var file = new FileStream(GetLocation(basefolder, createSubfolders), FileMode.CreateNew);
+			using var file = new FileStream(GetLocation(basefolder, createSubfolders), FileMode.CreateNew);
+			created = true;
 			if (file == null)
 			{
 				return false;
@@ -96,6 +98,10 @@ internal class ReceivedFile
 		catch (Exception e)
 		{
 			Console.WriteLine(e.Message);
+			if (!created)
+			{
+				return false;
+			}
 			try
 			{
 				File.Delete(GetLocation(basefolder, createSubfolders));
@@ -118,7 +124,7 @@ internal class ReceivedFile
 			using var file = new FileStream(GetLocation(basefolder, createSubDirs), FileMode.Open);
 			int read;
 
-			MD5 md5 = MD5.Create();
+			using MD5 md5 = MD5.Create();
 			byte[] buffer = new byte[8192];
 
 			while ((read = file.Read(buffer, 0, buffer.Length)) > 0)
