@@ -34,14 +34,22 @@ internal class UDP_Listener
 		{
 			do
 			{
-				IPEndPoint ep = new IPEndPoint(IPAddress.Any, Port);
-				udpServer.Receive(ref ep);
+				try
+				{
+					IPEndPoint ep = new IPEndPoint(IPAddress.Any, Port);
+					udpServer.Receive(ref ep);
 
-				Console.WriteLine("receive data from " + ep.ToString());
+					Console.WriteLine("receive data from " + ep.ToString());
 
-				byte[] nl = Encoding.UTF8.GetBytes($"{Settings.SettingsModel.ReceiverName}\n");
+					byte[] nl = Encoding.UTF8.GetBytes($"{Settings.SettingsModel.ReceiverName}\n");
 
-				udpServer.Send(nl, nl.Length, ep);
+					udpServer.Send(nl, nl.Length, ep);
+				}
+				catch (SocketException e) when (_run)
+				{
+					// A failed receive or reply (a peer gone before the answer) ends only that ping.
+					Console.WriteLine("UDP Listener: " + e.Message);
+				}
 			} while (_run);
 		}
 		catch (SocketException e)
