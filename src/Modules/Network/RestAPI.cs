@@ -503,7 +503,7 @@ internal class RestAPI : ControllerBase
 		String date = DateTime.Now.ToString("yyMMdd");
 		String securityCode = Settings.SettingsModel.SecurityCode;
 
-		long key = (int)(long.Parse(authKey) / int.Parse(date));
+		long key = long.Parse(authKey) / int.Parse(date);
 		int code = int.Parse(securityCode, System.Globalization.NumberStyles.HexNumber);
 
 		if (key == code)
