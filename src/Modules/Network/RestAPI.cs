@@ -503,7 +503,9 @@ internal class RestAPI : ControllerBase
 		String date = DateTime.Now.ToString("yyMMdd");
 		String securityCode = Settings.SettingsModel.SecurityCode;
 
-		long key = long.Parse(authKey) / int.Parse(date);
+		if (!long.TryParse(authKey, out long token)) return false;
+
+		long key = token / int.Parse(date);
 		int code = int.Parse(securityCode, System.Globalization.NumberStyles.HexNumber);
 
 		if (key == code)
