@@ -379,7 +379,7 @@ internal class RestAPI : ControllerBase
 				Dispatcher.UIThread.InvokeAsync(() => _parent.ShowFileReceivedNotification(fileName, application));
 			}
 		}
-		catch (IOException ex)
+		catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
 		{
 			success = false;
 			Console.WriteLine(ex.Message);
