@@ -322,7 +322,7 @@ internal class RestAPI : ControllerBase
 
 			var setting = Settings.SettingsModel;
 
-			if (String.Equals(sBuilder.ToString(), mhash, StringComparison.OrdinalIgnoreCase))
+			if (mname != null && mextension != null && String.Equals(sBuilder.ToString(), mhash, StringComparison.OrdinalIgnoreCase))
 			{
 				success = true;
 				string location;
