@@ -385,6 +385,10 @@ internal class RestAPI : ControllerBase
 			Console.WriteLine(ex.Message);
 			Console.WriteLine(ex.StackTrace);
 		}
+		finally
+		{
+			if (!success) System.IO.File.Delete(path);
+		}
 
 		var returnMessage = $"{{ hash : \"ok\"}}";
 		response.StatusCode = 200;
