@@ -288,7 +288,7 @@ internal class RestAPI : ControllerBase
 		{
 			try
 			{
-				var file = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Write);
+				using var file = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Write);
 				inputStream.CopyTo(file);
 				file.Close();
 				dirfree = true;
@@ -304,7 +304,7 @@ internal class RestAPI : ControllerBase
 		string? mextension = request.Headers.Get(uploadExtension);
 		string? mhash = request.Headers.Get(uploadHash);
 
-		MD5 md5 = MD5.Create();
+		using MD5 md5 = MD5.Create();
 
 		var success = false;
 		try
