@@ -116,7 +116,7 @@ internal class RestAPI : ControllerBase
 
 							case RequestType.HashFailed:
 								response.StatusCode = 400;
-								buffer = Encoding.UTF8.GetBytes("{ hash: \"failed\"");
+								buffer = Encoding.UTF8.GetBytes("{ hash: \"failed\"}");
 								response.ContentLength64 = buffer.Length;
 								var o = response.OutputStream;
 								o.Write(buffer, 0, buffer.Length);
