@@ -65,8 +65,7 @@ internal class ReceivedFile
 	/// </summary>
 	private static string InsideBaseFolder(string basefolder, string location)
 	{
-		var relative = Path.GetRelativePath(basefolder, location);
-		if (relative == ".." || relative.StartsWith(".." + Path.DirectorySeparatorChar) || Path.IsPathRooted(relative))
+		if (!Modules.Network.RestAPI.IsInsideFolder(basefolder, location))
 		{
 			throw new UnauthorizedAccessException($"{location} is outside the base folder {basefolder}.");
 		}

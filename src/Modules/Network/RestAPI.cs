@@ -402,7 +402,7 @@ internal class RestAPI : ControllerBase
 		return Encoding.UTF8.GetBytes(returnMessage);
 	}
 
-	private static bool IsInsideFolder(string baseFolder, string candidate)
+	internal static bool IsInsideFolder(string baseFolder, string candidate)
 	{
 		try
 		{
