@@ -93,9 +93,8 @@ internal class RestAPI : ControllerBase
 
 								response.StatusCode = 200;
 								response.ContentLength64 = buffer.Length;
-								var output = response.OutputStream;
-								output.Write(buffer, 0, buffer.Length);
-								output.Close();
+								response.OutputStream.Write(buffer, 0, buffer.Length);
+								response.OutputStream.Close();
 
 								break;
 
@@ -118,9 +117,8 @@ internal class RestAPI : ControllerBase
 								response.StatusCode = 400;
 								buffer = Encoding.UTF8.GetBytes("{ hash: \"failed\"}");
 								response.ContentLength64 = buffer.Length;
-								var o = response.OutputStream;
-								o.Write(buffer, 0, buffer.Length);
-								o.Close();
+								response.OutputStream.Write(buffer, 0, buffer.Length);
+								response.OutputStream.Close();
 								break;
 
 							case RequestType.Info:
@@ -142,9 +140,8 @@ internal class RestAPI : ControllerBase
 								buffer = Encoding.UTF8.GetBytes("{}");
 								response.StatusCode = 200;
 								response.ContentLength64 = buffer.Length;
-								var outstr = response.OutputStream;
-								outstr.Write(buffer, 0, buffer.Length);
-								outstr.Close();
+								response.OutputStream.Write(buffer, 0, buffer.Length);
+								response.OutputStream.Close();
 								break;
 
 							case RequestType.Link:
