@@ -41,9 +41,9 @@ internal class UDP_Listener
 
 					Console.WriteLine("receive data from " + ep.ToString());
 
-					byte[] nl = Encoding.UTF8.GetBytes($"{Settings.SettingsModel.ReceiverName}\n");
+					byte[] reply = Encoding.UTF8.GetBytes($"{Settings.SettingsModel.ReceiverName}\n");
 
-					udpServer.Send(nl, nl.Length, ep);
+					udpServer.Send(reply, reply.Length, ep);
 				}
 				catch (SocketException e) when (_run)
 				{
