@@ -116,7 +116,7 @@ internal class ReceivedFile
 		return true;
 	}
 
-	public bool GetHashCode(string basefolder, bool createSubDirs)
+	public bool HashMatches(string basefolder, bool createSubDirs)
 	{
 		try
 		{
